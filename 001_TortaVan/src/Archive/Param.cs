@@ -135,6 +135,7 @@ namespace TortaVan.Archive {
     public static Dictionary<ParamType, string> Names { get; } = SOUpsStSmprNorm2019Names
       .Concat(new Dictionary<ParamType, string>() {
         {ParamType.Ia1_rel, "IaProt"}, { ParamType.Ib1_rel, "IbProt"}, { ParamType.Ic1_rel, "IcProt"}, {ParamType.I01_rel, "I0Prot" }
+      ,{ParamType.Ia1_rel_phase, "IaProt.Ph"}, { ParamType.Ib1_rel_phase, "IbProt.Ph"}, { ParamType.Ic1_rel_phase, "IcProt.Ph"}, {ParamType.I01_rel_phase, "I0Prot.Ph" }
       ,{ParamType.Ia_rel, "IaProt.Am"}, { ParamType.Ib_rel, "IbProt.Am"}, { ParamType.Ic_rel, "IcProt.Am"}
       ,{ ParamType.Pa, "Pa"}, { ParamType.Pb, "Pb"}, { ParamType.Pc, "Pc"}, {ParamType.P0, "P0" }
       ,{ ParamType.Qa, "Qa"}, { ParamType.Qb, "Qb"}, { ParamType.Qc, "Qc"}, {ParamType.Q0, "Q0" }
