@@ -12,7 +12,7 @@ namespace TortaVan.Tests
 
         public static string NewDir()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "tortavan-" + Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(Path.GetTempPath(), "tortavan-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
