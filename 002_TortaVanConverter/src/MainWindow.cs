@@ -23,6 +23,7 @@ namespace TortaVanConverter
             ftpPasswordBox.PasswordChanged += FtpPasswordChanged;
 
             DataContextChanged += ChangeViewModel;
+            DataContext = new MainWindowViewModel();
         }
 
         /// <summary>
