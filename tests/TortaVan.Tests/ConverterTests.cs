@@ -24,7 +24,7 @@ namespace TortaVan.Tests
             Assert.Equal(Path.Combine(dir, "rec_fault.cfg"), converter.CfgPath);
             var cfg = File.ReadAllLines(converter.CfgPath);
             Assert.Equal(28, cfg.Length);
-            Assert.Equal(new[] { "EnmuA,1,1999", "19,2A,17D", "1,Ua,,,В,0.01,0,0,400,-400,1,1,S", "2,Ia,,,A,0.002,0,0,200,-200,1,1,S", "0,Quality,,,1", "1,DI 1,,,1" }, cfg.Take(6));
+            Assert.Equal(new[] { "EnmuA,1,1999", "19,2A,17D", "1,Ua,,,В,0.01,0,0,400,-400,1,1,S", "2,Ia,,,A,0.002,0,0,200,-200,1,1,S", "1,Quality,,,1", "2,DI 1,,,1" }, cfg.Take(6));
             Assert.Equal(new[] { "50", "1", "200,3", "01/08/2026,00:00:00.000000", "01/08/2026,00:00:01.250000", "ASCII", "1" }, cfg.Skip(21));
             var dat = File.ReadAllLines(Path.Combine(dir, "rec_fault.dat"));
             Assert.Equal(new[]

@@ -121,11 +121,11 @@ namespace TortaVan.Converters
             1,
             s.ValueType == ValueType.Secondary ? "S" : "P"));
         }
-        // Digital channel numbers start at 0 here, while analog numbers start at 1.
+        // Digital channel numbers start at 1, as analog numbers do.
         for (var i = 0; i < digitals.Count; i++)
         {
           var s = digitals[i];
-          sw.WriteLine(string.Format("{0},{1},{2},{3},{4}", i,
+          sw.WriteLine(string.Format("{0},{1},{2},{3},{4}", i + 1,
             s.Name ?? "",
             s.PhaseId ?? "",
             s.CircuitComponent ?? "",
