@@ -26,7 +26,6 @@ namespace TortaVan.Tests
                 RedirectStandardError = true,
                 RedirectStandardOutput = true
             });
-            _process.ErrorDataReceived += (s, e) => { };
             _process.BeginErrorReadLine();
             _process.BeginOutputReadLine();
             Uri = new Uri($"ftp://127.0.0.1:{port}/rec/");
