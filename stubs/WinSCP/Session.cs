@@ -64,6 +64,7 @@ namespace WinSCP
       _client.Config.DataConnectionConnectTimeout = timeout;
       _client.Config.DataConnectionReadTimeout = timeout;
       _client.Config.DataConnectionType = options.FtpMode == FtpMode.Passive ? FtpDataConnectionType.PASV : FtpDataConnectionType.PORT;
+      _client.Config.EncryptionMode = options.FtpSecure == FtpSecure.Explicit ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
       Remote(() => { _client.Connect(); return true; });
     }
 

@@ -8,7 +8,7 @@ namespace WinSCP
 
   public enum FtpMode { Passive, Active }
 
-  public enum FtpSecure { None }
+  public enum FtpSecure { None, Explicit }
 
   /// <summary>An existing local file is always overwritten.</summary>
   public enum OverwriteMode { Overwrite }
@@ -34,7 +34,7 @@ namespace WinSCP
     public TransferResumeSupport ResumeSupport { get; set; }
   }
 
-  /// <summary>Connection settings. Only plain FTP is spoken.</summary>
+  /// <summary>Connection settings: plain FTP, or FTP over explicit TLS.</summary>
   public class SessionOptions
   {
     public Protocol Protocol { get; set; }
@@ -73,7 +73,8 @@ namespace WinSCP
 
     public long Length { get; internal set; }
 
-    public int Length32 => (int)Length;
+    /// <summary>Throws OverflowException for a file of 2 GiB or more.</summary>
+    public int Length32 => checked((int)Length);
 
     public DateTime LastWriteTime { get; internal set; }
 

@@ -62,9 +62,10 @@ namespace TortaVan.Tests
 
         /// <summary>
         /// ENMU, 4 samples per period, triggered at Second + 1; channels Ua (coefficient 1) and Ia
-        /// (2); samples at 0, 5 and 10 ms; one digital record at 3 ms with DI 1 and DI 3 set.
+        /// (2); samples at 0, 5 and 10 ms; with digitals, one digital record at 3 ms with DI 1 and DI 3
+        /// set.
         /// </summary>
-        public static string Fault() => Write("fault.bin", TallaNix.EnmuA, w =>
+        public static string Fault(bool digitals = true) => Write("fault.bin", TallaNix.EnmuA, w =>
         {
             w.Write((uint)MarkerType.StartAdc);
             w.Write((ushort)4);
@@ -85,12 +86,15 @@ namespace TortaVan.Tests
                 w.Write((byte)quality);
             }
             w.Write((uint)MarkerType.EndAdc);
-            w.Write((uint)MarkerType.StartDigitals);
-            w.Write(1u);
-            w.Write(Second);
-            w.Write((ushort)3);
-            w.Write((ushort)0b101);
-            w.Write((uint)MarkerType.EndDigitals);
+            if (digitals)
+            {
+                w.Write((uint)MarkerType.StartDigitals);
+                w.Write(1u);
+                w.Write(Second);
+                w.Write((ushort)3);
+                w.Write((ushort)0b101);
+                w.Write((uint)MarkerType.EndDigitals);
+            }
             w.Write((uint)MarkerType.EndArchive);
         });
     }

@@ -7,7 +7,8 @@ using Xunit;
 namespace TortaVan.Tests
 {
     /// <summary>
-    /// An anonymous, read-only pyftpdlib server on 127.0.0.1 serving rec/a.bin and rec/old/.
+    /// An anonymous, read-only pyftpdlib server on 127.0.0.1 serving rec/a.bin and rec/old/big.bin,
+    /// a sparse file of 3 GiB.
     /// </summary>
     public sealed class FtpServer : IDisposable
     {
@@ -20,6 +21,8 @@ namespace TortaVan.Tests
             var root = Archives.NewDir();
             Directory.CreateDirectory(Path.Combine(root, "rec", "old"));
             File.WriteAllBytes(Path.Combine(root, "rec", "a.bin"), Data);
+            using (var big = File.Create(Path.Combine(root, "rec", "old", "big.bin")))
+                big.SetLength(3L << 30);
             var port = FreePort();
             _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {root}")
             {
@@ -90,6 +93,20 @@ namespace TortaVan.Tests
             Assert.Equal(_server.Data, File.ReadAllBytes(path));
             Assert.NotEmpty(percents);
             Assert.Equal(100, percents.Last());
+        }
+
+        [Fact]
+        public void ListsFileOverTwoGigabytes()
+        {
+            var client = new FtpClient { Uri = new Uri(_server.Uri, "old/") };
+
+            Assert.Equal(3L << 30, client.ListDirectory().Single().Length);
+        }
+
+        [Fact]
+        public void EnableSslRefusesServerWithoutTls()
+        {
+            Assert.False(new FtpClient { EnableSsl = true }.Connect(_server.Uri));
         }
 
         [Fact]

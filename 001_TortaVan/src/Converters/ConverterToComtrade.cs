@@ -83,8 +83,10 @@ namespace TortaVan.Converters
       var totalSamples = arch.AdcSamples?.Count ?? 0;
       if (!arch.IsAdcArchive)
       {
-        // Non-ADC archives take start time and rate from the first and last records. This assumes
-        // they are in time order, although phasors are only sorted later.
+        // Non-ADC archives take start time and rate from the first and last records. Phasors are
+        // sorted in place first, so the caller's list order changes.
+        if (WritePhasorValues)
+          arch.Phasors.Sort(new ArchParamComparer());
         var firstParam = WritePhasorValues ? arch.Phasors.FirstOrDefault() : arch.Analogs.FirstOrDefault();
         var lastParam = WritePhasorValues ? arch.Phasors.LastOrDefault() : arch.Analogs.LastOrDefault();
         adcInfo = ConverterStatic.Epoch.AddSeconds(firstParam.sec).AddMilliseconds(firstParam.ms);
@@ -92,8 +94,8 @@ namespace TortaVan.Converters
         var duration = (ConverterStatic.Epoch.AddSeconds(lastParam.sec).AddMilliseconds(lastParam.ms) - snapInfo).TotalMilliseconds;
         totalSamples = WritePhasorValues ? arch.Phasors.Count : arch.Analogs.Count;
         // Example: 500 records over 10000 ms gives a rate of 50 Hz. A zero duration, from one
-        // record or equal timestamps, divides by zero here.
-        rate = (int)Math.Round(totalSamples / (duration / 1000));
+        // record or equal timestamps, gives rate 0: no fixed rate, the dat timestamps count.
+        rate = duration > 0 ? (int)Math.Round(totalSamples / (duration / 1000)) : 0;
       }
 
       using (var sw = File.CreateText(cfgPath))
@@ -105,7 +107,7 @@ namespace TortaVan.Converters
         {
           var s = analogs[i];
           // Numbers use the current culture, and any decimal comma is changed to a point. The
-          // range is written symmetrically as ±|Value|.
+          // range is written symmetrically as min -|Value|, max |Value|.
           sw.WriteLine(string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12}",
             i + 1,
             s.Name ?? "",
@@ -115,8 +117,8 @@ namespace TortaVan.Converters
             s.Coefficient.ToString().Replace(',', '.'),
             0,
             0,
-            Math.Abs(s.Value).ToString().Replace(',', '.'),
             (-Math.Abs(s.Value)).ToString().Replace(',', '.'),
+            Math.Abs(s.Value).ToString().Replace(',', '.'),
             1,
             1,
             s.ValueType == ValueType.Secondary ? "S" : "P"));
@@ -131,12 +133,12 @@ namespace TortaVan.Converters
             s.CircuitComponent ?? "",
             s.NormalState ? 1 : 0));
         }
-        sw.WriteLine(Frequency.ToString());
+        sw.WriteLine(Frequency.ToString(ConverterStatic.IC));
         // One sampling-rate section follows.
         sw.WriteLine("1");
         sw.WriteLine(string.Format("{0},{1}", rate, totalSamples));
-        sw.WriteLine(string.Format("{0:" + ConverterStatic.DateTimeFormat + "}", adcInfo));
-        sw.WriteLine(string.Format("{0:" + ConverterStatic.DateTimeFormat + "}", snapInfo));
+        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", adcInfo));
+        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", snapInfo));
         sw.WriteLine("ASCII");
         sw.WriteLine(TimeMultiplier ?? "1.0");
       }
@@ -144,7 +146,8 @@ namespace TortaVan.Converters
       {
         if (arch.IsAdcArchive)
         {
-          // k is the duration in seconds, so each sample step equals 1000 / rate ms.
+          // k is the duration in seconds, so each sample step equals 1000 / rate ms. The dat
+          // timestamps are in microseconds (times the cfg's time multiplier).
           var k = (double)totalSamples / rate;
           // Despite its name, this holds the digital record count. It controls whether 16 digital
           // columns are written after the quality flag.
@@ -157,7 +160,7 @@ namespace TortaVan.Converters
             var duration = i * millisecondsPerSample;
             sw.Write(i);//номер отсчета
             sw.Write(',');
-            sw.Write(duration.ToString(ConverterStatic.IC));
+            sw.Write((duration * 1000).ToString(ConverterStatic.IC));
 
             foreach (var value in x.Values)
             {
@@ -189,18 +192,16 @@ namespace TortaVan.Converters
         {
           if (WritePhasorValues)
           {
-            // Sorts in place, so the caller's list order changes.
-            arch.Phasors.Sort(new ArchParamComparer());
             var firstSnap = arch.Phasors.First();
             var fms = firstSnap.sec * 1000 + firstSnap.ms;
             for (var i = 0; i < totalSamples; i++)
             {
               var x = arch.Phasors[i];
-              // Offset in ms from the first record, used as the dat timestamp.
+              // Offset in ms from the first record, written in microseconds as the dat timestamp.
               var xms = x.sec * 1000 + x.ms - fms;
               sw.Write(i);//номер отсчета
               sw.Write(',');
-              sw.Write(xms.ToString(ConverterStatic.IC));
+              sw.Write((xms * 1000L).ToString(ConverterStatic.IC));
 
               foreach (var value in x.Values)
               {
@@ -221,7 +222,7 @@ namespace TortaVan.Converters
               var xms = x.sec * 1000 + x.ms - fms;
               sw.Write(i);//номер отсчета
               sw.Write(',');
-              sw.Write(xms.ToString(ConverterStatic.IC));
+              sw.Write((xms * 1000L).ToString(ConverterStatic.IC));
 
               foreach (var value in x.Values)
               {
@@ -292,10 +293,13 @@ namespace TortaVan.Converters
     private List<Digital> GetDigitals(ArchiveFile info)
     {
       var result = new List<Digital>();
-      if (!info.IsAdcArchive || info.DigitalRecords.Count <= 0)
+      if (!info.IsAdcArchive)
         return result;
 
+      // Quality is written for every sample; the 16 inputs follow only when digital records exist.
       result.Add(new Digital(ConverterStatic.QualityTitle));
+      if (info.DigitalRecords.Count <= 0)
+        return result;
       for (var i = 0; i < ConverterStatic.DigitalCount; i++)
         result.Add(new Digital(string.Format("DI {0}", i + 1)));
       return result;

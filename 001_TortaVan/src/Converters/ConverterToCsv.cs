@@ -57,7 +57,7 @@ namespace TortaVan.Converters {
 
           sw.WriteLine(patt, "SamplesPerPeriod", arch.SamplesPerPeriod);
           // The header timestamp keeps six fractional digits, while the rows below use three.
-          sw.WriteLine(patt, "Timestamp", ConverterStatic.Epoch.AddSeconds(arch.Second).AddMilliseconds(arch.Millisecond).ToString("dd/MM/yyyy,HH:mm:ss.ffffff"));
+          sw.WriteLine(patt, "Timestamp", ConverterStatic.Epoch.AddSeconds(arch.Second).AddMilliseconds(arch.Millisecond).ToString("dd/MM/yyyy,HH:mm:ss.ffffff", ConverterStatic.IC));
           sw.WriteLine(patt, "TimeSynchronization", arch.TimeOk);
 
           bool hasDigital = (arch.DigitalRecords?.Count ?? 0) > 0;

@@ -6,9 +6,9 @@ using WinSCP;
 namespace TortaVan.FTP
 {
   /// <summary>
-  /// Wraps the WinSCP .NET assembly for plain FTP. Every public operation builds fresh session
-  /// options from the current properties and opens its own session, so property changes take effect
-  /// on the next call.
+  /// Wraps the WinSCP .NET assembly for FTP, over explicit TLS when EnableSsl is set. Every public
+  /// operation builds fresh session options from the current properties and opens its own session,
+  /// so property changes take effect on the next call.
   /// </summary>
   public class FtpClient : BasePercentChanged
   {
@@ -142,7 +142,7 @@ namespace TortaVan.FTP
         HostName = Uri.Host,
         PortNumber = Uri.Port,
         FtpMode = Passive ? FtpMode.Passive : FtpMode.Active,
-        FtpSecure = FtpSecure.None,
+        FtpSecure = EnableSsl ? FtpSecure.Explicit : FtpSecure.None,
         UserName = Login,
         Password = Password,
         Timeout = TimeSpan.FromSeconds(60)

@@ -15,8 +15,9 @@ namespace TortaVan.FTP
       FullName = info.FullName;
       FileType = info.FileType;
       Length = info.Length;
-      // Copied from WinSCP as is; use Length for files that may exceed the int range.
-      Length32 = info.Length32;
+      // WinSCP's Length32 throws for 2 GiB and more, so it is taken from Length, capped at
+      // int.MaxValue; use Length for files that may exceed the int range.
+      Length32 = (int)Math.Min(info.Length, int.MaxValue);
       LastWriteTime = info.LastWriteTime;
       Owner = info.Owner;
       Group = info.Group;
