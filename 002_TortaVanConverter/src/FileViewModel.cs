@@ -344,9 +344,9 @@ namespace TortaVanConverter
 
             Status = "COMTRADE создан";
             // Path relative to the destination directory, e.g. "C:\Out\host\a.cfg" with "C:\Out"
-            // gives "host\a.cfg"; Substring(1) drops the leading separator, so CfgPath must lie
-            // under that directory.
-            OutFile = _comtrade.CfgPath.Replace(Path.GetFullPath(PathManager.DestinationDirectory), "").Substring(1);
+            // or "C:\Out\" gives "host\a.cfg"; Substring(1) drops the leading separator, so CfgPath
+            // must lie under that directory.
+            OutFile = _comtrade.CfgPath.Replace(Path.GetFullPath(PathManager.DestinationDirectory).TrimEnd(Path.DirectorySeparatorChar), "").Substring(1);
             _convertedPath = _comtrade.CfgPath;
             ProgressCanClick = true;
             ProgressClicked = false;
@@ -366,7 +366,7 @@ namespace TortaVanConverter
             CheckFile(ArchiveInfo.FileName);
 
             Status = "CSV создан";
-            OutFile = _csv.CsvPath.Replace(Path.GetFullPath(PathManager.DestinationDirectory), "").Substring(1);
+            OutFile = _csv.CsvPath.Replace(Path.GetFullPath(PathManager.DestinationDirectory).TrimEnd(Path.DirectorySeparatorChar), "").Substring(1);
             _convertedPath = _csv.CsvPath;
             ProgressCanClick = true;
             ProgressClicked = false;

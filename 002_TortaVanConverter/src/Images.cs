@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -18,16 +19,28 @@ namespace TortaVanConverter
 
         private static readonly Color TransparentColor = Color.Transparent;
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(System.IntPtr hObject);
+
         /// <summary>
-        /// MakeTransparent changes the passed bitmap itself before it is copied into a WPF image.
+        /// MakeTransparent changes the passed bitmap itself before it is copied into a WPF image;
+        /// the GDI bitmap made for the copy is deleted after it.
         /// </summary>
         private static BitmapSource GetBitmapSource(Bitmap bitmap, Color color)
         {
             bitmap.MakeTransparent(color);
 
-            return Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), System.IntPtr.Zero,
-                                                         Int32Rect.Empty,
-                                                         BitmapSizeOptions.FromEmptyOptions());
+            var hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, System.IntPtr.Zero,
+                                                             Int32Rect.Empty,
+                                                             BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
     }
 }

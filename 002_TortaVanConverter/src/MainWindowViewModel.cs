@@ -278,12 +278,15 @@ namespace TortaVanConverter
         void AddFtpFile(object sender, FtpFileEventArgs e)
         {
             var fvm = new FileViewModel(e.FtpFile);
-            // Duplicates are matched by FTP path, so one remote file is listed only once.
-            if (!ContainsFtpPath(fvm.ArchiveInfo.FtpPath))
+            // Duplicates are matched by FTP path, so one remote file is listed only once. Invoke
+            // blocks this thread until the UI thread has checked and added the file.
+            _dispatcher.Invoke(() =>
             {
-                // Invoke blocks this thread until the UI thread has added the file.
-                _dispatcher.Invoke(() => Files.Add(fvm));
-            }
+                if (!ContainsFtpPath(fvm.ArchiveInfo.FtpPath))
+                {
+                    Files.Add(fvm);
+                }
+            });
         }
 
         void StartConvertWithFtp()
@@ -293,8 +296,8 @@ namespace TortaVanConverter
         }
 
         /// <summary>
-        /// Any error from the download stops the run quietly; finally always enables the controls
-        /// again.
+        /// Any error from the download stops the run: it is logged and the files still waiting show
+        /// a download error; finally always enables the controls again.
         /// </summary>
         void TryConvertWithFtp()
         {
@@ -305,8 +308,13 @@ namespace TortaVanConverter
             {
                 DownloadFromFtp(fvmList);
             }
-            catch
+            catch (Exception ex)
             {
+                foreach (var fvm in fvmList.Where(x => x.Status == "Ожидание..."))
+                {
+                    fvm.Status = "Ошибка скачивания";
+                }
+                Log.Add(ex);
                 return;
             }
             finally
@@ -470,8 +478,14 @@ namespace TortaVanConverter
 
         void ConvertAll()
         {
-            Convert(Files);
-            AddFilesEnabled = true;
+            try
+            {
+                Convert(Files);
+            }
+            finally
+            {
+                AddFilesEnabled = true;
+            }
         }
 
         void Convert(IList<FileViewModel> files)

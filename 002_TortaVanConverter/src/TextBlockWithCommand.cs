@@ -43,9 +43,9 @@ namespace TortaVanConverter
         {
             base.OnMouseLeftButtonUp(e);
 
-            // Skipped when another handler already handled the release or UseCommand is false.
-            // Command is not null-checked, so UseCommand needs a bound Command.
-            if (e.Handled || !UseCommand || !_canCommandStarted) return;
+            // Skipped when another handler already handled the release, UseCommand is false or the
+            // command cannot execute. Command is not null-checked, so UseCommand needs a bound Command.
+            if (e.Handled || !UseCommand || !_canCommandStarted || !Command.CanExecute(null)) return;
 
             Command.Execute(null);
         }
