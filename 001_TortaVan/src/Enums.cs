@@ -2,7 +2,7 @@ using System;
 
 namespace TortaVan {
   /// <summary>ID устройств</summary>
-  public enum TallaNix: uint {
+  public enum DeviceType: uint {
     /// <summary>
     /// Values are matched against the 32-bit identifier a device reports, so they must not be
     /// renumbered.

@@ -22,7 +22,7 @@ namespace TortaVan.Tests
             foreach (var a in new[] { header, arch })
             {
                 Assert.Equal(path, a.FileName);
-                Assert.Equal(TallaNix.Pmu31A, a.Device);
+                Assert.Equal(DeviceType.Pmu31A, a.Device);
                 Assert.Equal("123456", a.SerialNumber);
                 Assert.Equal("02.1.4.7", a.Version);
                 Assert.Equal("01.08.2026 00:00:00", a.Date);

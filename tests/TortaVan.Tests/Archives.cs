@@ -20,7 +20,7 @@ namespace TortaVan.Tests
         /// <summary>
         /// The header (serial 123456, version "02.1.4.7", 250 ms, time synchronized), then body.
         /// </summary>
-        public static string Write(string name, TallaNix device, Action<BinaryWriter> body)
+        public static string Write(string name, DeviceType device, Action<BinaryWriter> body)
         {
             var path = Path.Combine(NewDir(), name);
             using (var w = new BinaryWriter(File.Create(path)))
@@ -51,7 +51,7 @@ namespace TortaVan.Tests
         /// <summary>
         /// PMU 31A: phasors F, Ua1, Ua1_phase and analog values Pa, Qa at 0 and 20 ms.
         /// </summary>
-        public static string Line() => Write("line.bin", TallaNix.Pmu31A, w =>
+        public static string Line() => Write("line.bin", DeviceType.Pmu31A, w =>
         {
             Record(w, 0, true, 0b111, 50f, 57.25f, 10f);
             Record(w, 0, false, 3UL << 25, 100f, -5f);
@@ -65,7 +65,7 @@ namespace TortaVan.Tests
         /// (2); samples at 0, 5 and 10 ms; with digitals, one digital record at 3 ms with DI 1 and DI 3
         /// set.
         /// </summary>
-        public static string Fault(bool digitals = true) => Write("fault.bin", TallaNix.EnmuA, w =>
+        public static string Fault(bool digitals = true) => Write("fault.bin", DeviceType.EnmuA, w =>
         {
             w.Write((uint)MarkerType.StartAdc);
             w.Write((ushort)4);

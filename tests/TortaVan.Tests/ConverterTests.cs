@@ -73,13 +73,13 @@ namespace TortaVan.Tests
         public void ComtradeTakesStartAndRateFromSortedPhasorsAndNoRateFromOneTime()
         {
             var dir = Archives.NewDir();
-            var unsorted = Archives.Write("unsorted.bin", TallaNix.Pmu31A, w =>
+            var unsorted = Archives.Write("unsorted.bin", DeviceType.Pmu31A, w =>
             {
                 Archives.Record(w, 20, true, 0b1, 49.9f);
                 Archives.Record(w, 0, true, 0b1, 50f);
                 w.Write((uint)MarkerType.EndArchive);
             });
-            var single = Archives.Write("single.bin", TallaNix.Pmu31A, w =>
+            var single = Archives.Write("single.bin", DeviceType.Pmu31A, w =>
             {
                 Archives.Record(w, 0, true, 0b1, 50f);
                 w.Write((uint)MarkerType.EndArchive);
@@ -135,7 +135,7 @@ namespace TortaVan.Tests
         public void CsvFromEnmuPhasorsAsIntegers()
         {
             // ENMU phasor slots 16 and 17: Ia1_rel and Ia1_rel_phase.
-            var path = Archives.Write("enmu.bin", TallaNix.EnmuA, w =>
+            var path = Archives.Write("enmu.bin", DeviceType.EnmuA, w =>
             {
                 Archives.Record(w, 0, true, 3UL << 16, 1f, -90f);
                 w.Write((uint)MarkerType.EndArchive);
@@ -160,7 +160,7 @@ namespace TortaVan.Tests
         [Fact]
         public void EmptyDataIsRefusedBeforeAnyFile()
         {
-            var path = Archives.Write("empty.bin", TallaNix.Pmu31A, w => w.Write((uint)MarkerType.EndArchive));
+            var path = Archives.Write("empty.bin", DeviceType.Pmu31A, w => w.Write((uint)MarkerType.EndArchive));
             var dir = Path.Combine(Archives.NewDir(), "out");
             var arch = new ArchiveReader().ReadFile(path);
             var csv = new ConverterToCsv { WritePhasorValues = true };

@@ -12,7 +12,7 @@ namespace TortaVan {
 
     public string FtpPath { get; set; }
 
-    public TallaNix Device { get; set; }
+    public DeviceType Device { get; set; }
 
     public string SerialNumber { get; set; }
 

@@ -9,7 +9,7 @@ using TortaVan.Converters;
 namespace TortaVan {
   /// <summary>
   /// Reads archive files. The format is little-endian; times are Unix seconds, UTC.
-  /// <para>Header: uint32 MarkerType.StartArchive; uint32 device id (TallaNix); uint32 serial
+  /// <para>Header: uint32 MarkerType.StartArchive; uint32 device id (DeviceType); uint32 serial
   /// number; 16 bytes of ASCII version, NUL-padded (e.g. "02.1.4.7"); uint32 second; uint16
   /// millisecond; byte time synchronized. Then a uint32: MarkerType.StartAdc begins a fault (ADC)
   /// archive, any other value is the first line record's second.</para>
@@ -53,7 +53,7 @@ namespace TortaVan {
       CheckMarker(reader.ReadUInt32(), MarkerType.StartArchive);
       ArchiveFile arch = new ArchiveFile {
         FileName = path,
-        Device = (TallaNix)reader.ReadUInt32(),
+        Device = (DeviceType)reader.ReadUInt32(),
         SerialNumber = reader.ReadUInt32().ToString(ConverterStatic.IC),
         Version = ReadText(reader, 16),
         Second = reader.ReadUInt32(),
@@ -132,12 +132,12 @@ namespace TortaVan {
     /// <summary>
     /// Slot tables of the line records: position i of the table is the type of mask bit i.
     /// </summary>
-    private static ParamType[] GetSlots(TallaNix device, bool isPhasor) {
+    private static ParamType[] GetSlots(DeviceType device, bool isPhasor) {
       switch (device) {
-        case TallaNix.EnmuAS0:
+        case DeviceType.EnmuAS0:
           return isPhasor ? Param.EnmuS0Phasors : Param.EnmuS0Types;
-        case TallaNix.EnmuA:
-        case TallaNix.EnmuD:
+        case DeviceType.EnmuA:
+        case DeviceType.EnmuD:
           return isPhasor ? Param.EnmuPhasors : Param.EnmuTypes;
         default:
           return isPhasor ? Param.EnipPhasors : Param.EnipTypes;

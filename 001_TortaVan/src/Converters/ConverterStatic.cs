@@ -43,21 +43,21 @@ namespace TortaVan.Converters
     /// Gives a display name for a device. PMU 30A and 31A share one label, and ENMU A and D share
     /// one label.
     /// </summary>
-    public static string GetDeviceName(TallaNix device)
+    public static string GetDeviceName(DeviceType device)
     {
       switch (device)
       {
-        case TallaNix.Pmu30A:
-        case TallaNix.Pmu31A:
+        case DeviceType.Pmu30A:
+        case DeviceType.Pmu31A:
           return @"ЭНИП-2 PMU (А)";
-        case TallaNix.Pmu31D:
+        case DeviceType.Pmu31D:
           return @"ЭНИП-2 PMU (Ц)";
-        case TallaNix.EnmuA:
-        case TallaNix.EnmuD:
+        case DeviceType.EnmuA:
+        case DeviceType.EnmuD:
           return "ENMU";
-        case TallaNix.EnmuAS0:
+        case DeviceType.EnmuAS0:
           return "ENMU S0";
-        case TallaNix.None:
+        case DeviceType.None:
           return "?";
         default:
           return device.ToString();

@@ -260,7 +260,7 @@ namespace TortaVan.Converters
           // Base scaling is 0.01 for voltage and 0.001 for other units. PMU 31A uses its own
           // factors, and the result is multiplied by the per-channel coefficient.
           double coeff = unit == Units.V ? 1e-2 : 1e-3;
-          if (arch.Device == TallaNix.Pmu31A)
+          if (arch.Device == DeviceType.Pmu31A)
           {
             coeff = unit == Units.V ? 0.0048637881 : 0.0004328764;
           }

@@ -18,7 +18,7 @@ namespace TortaVanConverter.Common
         public string NetbiosName { get; set; }
 
         /// <summary>
-        /// The 32-bit id the device reports, the same as TallaNix.
+        /// The 32-bit id the device reports, the same as DeviceType.
         /// </summary>
         public uint Id { get; set; }
     }
@@ -28,10 +28,10 @@ namespace TortaVanConverter.Common
     /// </summary>
     public enum NetworkDeviceType : uint
     {
-        Enip3AOld = TallaNix.Pmu30A,
-        Enip3A = TallaNix.Pmu31A,
+        Enip3AOld = DeviceType.Pmu30A,
+        Enip3A = DeviceType.Pmu31A,
         Enip3DOld = 3792167709u,
-        Enip3D = TallaNix.Pmu31D,
-        Enmu = TallaNix.EnmuA
+        Enip3D = DeviceType.Pmu31D,
+        Enmu = DeviceType.EnmuA
     }
 }
