@@ -75,8 +75,8 @@ namespace TortaVan.Converters
 
       var analogs = GetAnalogs(arch);
       var digitals = GetDigitals(arch);
-      var adcInfo = ConverterStatic.Epoch.AddSeconds(arch.Second);
-      var snapInfo = ConverterStatic.Epoch.AddSeconds(arch.StartSecond).AddMilliseconds(arch.Millisecond);
+      var startTime = ConverterStatic.Epoch.AddSeconds(arch.Second);
+      var triggerTime = ConverterStatic.Epoch.AddSeconds(arch.StartSecond).AddMilliseconds(arch.Millisecond);
       // ADC rate is samples per period times nominal frequency. For example, 80 samples at 50 Hz
       // gives 4000 Hz.
       var rate = (int)Math.Round(arch.SamplesPerPeriod * Frequency);
@@ -89,9 +89,9 @@ namespace TortaVan.Converters
           arch.Phasors.Sort(new ArchParamComparer());
         var firstParam = WritePhasorValues ? arch.Phasors.FirstOrDefault() : arch.Analogs.FirstOrDefault();
         var lastParam = WritePhasorValues ? arch.Phasors.LastOrDefault() : arch.Analogs.LastOrDefault();
-        adcInfo = ConverterStatic.Epoch.AddSeconds(firstParam.sec).AddMilliseconds(firstParam.ms);
-        snapInfo = adcInfo;
-        var duration = (ConverterStatic.Epoch.AddSeconds(lastParam.sec).AddMilliseconds(lastParam.ms) - snapInfo).TotalMilliseconds;
+        startTime = ConverterStatic.Epoch.AddSeconds(firstParam.sec).AddMilliseconds(firstParam.ms);
+        triggerTime = startTime;
+        var duration = (ConverterStatic.Epoch.AddSeconds(lastParam.sec).AddMilliseconds(lastParam.ms) - triggerTime).TotalMilliseconds;
         totalSamples = WritePhasorValues ? arch.Phasors.Count : arch.Analogs.Count;
         // Example: 500 records over 10000 ms gives a rate of 50 Hz. A zero duration, from one
         // record or equal timestamps, gives rate 0: no fixed rate, the dat timestamps count.
@@ -137,8 +137,8 @@ namespace TortaVan.Converters
         // One sampling-rate section follows.
         sw.WriteLine("1");
         sw.WriteLine(string.Format("{0},{1}", rate, totalSamples));
-        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", adcInfo));
-        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", snapInfo));
+        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", startTime));
+        sw.WriteLine(string.Format(ConverterStatic.IC, "{0:" + ConverterStatic.DateTimeFormat + "}", triggerTime));
         sw.WriteLine("ASCII");
         sw.WriteLine(TimeMultiplier ?? "1.0");
       }
@@ -146,14 +146,13 @@ namespace TortaVan.Converters
       {
         if (arch.IsAdcArchive)
         {
-          // k is the duration in seconds, so each sample step equals 1000 / rate ms. The dat
-          // timestamps are in microseconds (times the cfg's time multiplier).
-          var k = (double)totalSamples / rate;
-          // Despite its name, this holds the digital record count. It controls whether 16 digital
-          // columns are written after the quality flag.
-          var analogsCount = arch.DigitalRecords.Count;
-          var millisecondsPerSample = k * 1000 / totalSamples;
-          var snap = arch.AdcSamples.First();
+          // Each sample step equals 1000 / rate ms. The dat timestamps are in microseconds (times
+          // the cfg's time multiplier).
+          var durationSeconds = (double)totalSamples / rate;
+          // The digital record count controls whether 16 digital columns are written after the
+          // quality flag.
+          var digitalRecordsCount = arch.DigitalRecords.Count;
+          var millisecondsPerSample = durationSeconds * 1000 / totalSamples;
           for (var i = 0; i < totalSamples; i++)
           {
             var x = arch.AdcSamples[i];
@@ -165,14 +164,14 @@ namespace TortaVan.Converters
             foreach (var value in x.Values)
             {
               sw.Write(',');
-              sw.Write((int)value);
+              sw.Write(value);
             }
             sw.Write(',');
             // Quality is written as the first digital column, matching the order set in
             // GetDigitals.
             sw.Write(x.Quality ? "1" : "0");
 
-            if (analogsCount > 0)
+            if (digitalRecordsCount > 0)
             {
               // Matches a digital record to the sample's timestamp. An empty match is written as
               // blanks in all 16 columns.
