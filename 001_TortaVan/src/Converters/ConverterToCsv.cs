@@ -23,7 +23,7 @@ namespace TortaVan.Converters {
     /// <param name="arch">Сконвертированный архив</param>
     /// <param name="destDir">Папка конвертации</param>
     public void Convert(ArchiveFile arch, string destDir, string namePrefix = "") {
-      string csvPath = Path.Combine(destDir, ConverterStatic.GetOutFileName(namePrefix, arch.FileName, ".csv"));
+      string csvPath = Path.Combine(destDir, ConverterStatic.GetOutFileName(namePrefix, arch.FileName, ConverterStatic.CSV));
       CsvPath = csvPath;
 
       // Only the collection that will be written is checked; an ADC archive with no samples fails
@@ -57,14 +57,14 @@ namespace TortaVan.Converters {
 
           sw.WriteLine(patt, "SamplesPerPeriod", arch.SamplesPerPeriod);
           // The header timestamp keeps six fractional digits, while the rows below use three.
-          sw.WriteLine(patt, "Timestamp", ConverterStatic.Epoch.AddSeconds(arch.Second).AddMilliseconds(arch.Millisecond).ToString("dd/MM/yyyy,HH:mm:ss.ffffff", ConverterStatic.IC));
+          sw.WriteLine(patt, "Timestamp", ConverterStatic.Epoch.AddSeconds(arch.Second).AddMilliseconds(arch.Millisecond).ToString(ConverterStatic.DateTimeFormat, ConverterStatic.IC));
           sw.WriteLine(patt, "TimeSynchronization", arch.TimeOk);
 
           bool hasDigital = (arch.DigitalRecords?.Count ?? 0) > 0;
           int digitalCount = 0;
 
           headers.AddRange(names);
-          headers.Add("Quality");
+          headers.Add(ConverterStatic.QualityTitle);
 
           sw.WriteLine($"Coefficients{this.CsvSeparator}{string.Join(this.CsvSeparator, names)}");
           // The leading separator leaves the first column empty, so each coefficient sits under
@@ -91,7 +91,7 @@ namespace TortaVan.Converters {
             // One timestamp, the sample values, one quality flag, then the digital states; for
             // example 4 values and 16 inputs give 22 cells.
             string[] data = new string[1 + valueCount + 1 + digitalCount];
-            data[0] = dt.ToString("dd'/'MM'/'yyyy HH:mm:ss.fff");
+            data[0] = dt.ToString(ConverterStatic.UtcTimeFormat);
             sample.Values.Select(v => v.ToString(ConverterStatic.IC)).ToArray().CopyTo(data, 1);
             data[valueCount + 1] = sample.Quality ? "1" : "0";
 
@@ -109,7 +109,7 @@ namespace TortaVan.Converters {
 
             // Progress is reported every 25 rows to limit event traffic; the final call after the
             // loops reports completion.
-            if (i % 25 == 0)
+            if (i % ConverterStatic.PercentCheckCount == 0)
               this.ChangePercent(i, count);
           }
 
@@ -134,7 +134,7 @@ namespace TortaVan.Converters {
             DateTime dt = ConverterStatic.Epoch.AddSeconds(item.sec);
             dt = dt.AddMilliseconds(item.ms);
 
-            data[0] = dt.ToString("dd'/'MM'/'yyyy HH:mm:ss.fff");
+            data[0] = dt.ToString(ConverterStatic.UtcTimeFormat);
 
             // Int writes the raw 32-bit pattern of each value, Float writes its single-precision
             // reading of the same bytes.
@@ -145,7 +145,7 @@ namespace TortaVan.Converters {
 
             sw.WriteLine(string.Join(this.CsvSeparator, data));
 
-            if (i % 25 == 0)
+            if (i % ConverterStatic.PercentCheckCount == 0)
               this.ChangePercent(i, count);
           }
 
@@ -166,7 +166,7 @@ namespace TortaVan.Converters {
             DateTime dt = ConverterStatic.Epoch.AddSeconds(item.sec);
             dt = dt.AddMilliseconds(item.ms);
 
-            data[0] = dt.ToString("dd'/'MM'/'yyyy HH:mm:ss.fff");
+            data[0] = dt.ToString(ConverterStatic.UtcTimeFormat);
 
             if (ConverterStatic.UseIntValues)
               item.Values.Select(x => x.Int.ToString(ConverterStatic.IC)).ToArray().CopyTo(data, 1);
@@ -175,7 +175,7 @@ namespace TortaVan.Converters {
 
             sw.WriteLine(string.Join(this.CsvSeparator, data));
 
-            if (i % 25 == 0)
+            if (i % ConverterStatic.PercentCheckCount == 0)
               this.ChangePercent(i, count);
           }
 
