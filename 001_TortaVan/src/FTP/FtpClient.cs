@@ -183,9 +183,9 @@ namespace TortaVan.FTP
     /// Stores the Uri even when the connection fails. Any exception while opening is returned as
     /// false and not thrown.
     /// </summary>
-    public bool Connect(Uri _uri)
+    public bool Connect(Uri uri)
     {
-      Uri = _uri;
+      Uri = uri;
       CreateOptions();
       using (var session = GetSession())
       {
