@@ -25,7 +25,7 @@ namespace TortaVanConverter
         private readonly string _namePrefix = "";
         private readonly string _hostDirName;
 
-        private string _progress;
+        private string _status;
         private object _syncObject;
         private bool _progressCanClick;
         private bool _progressClicked;
@@ -54,12 +54,12 @@ namespace TortaVanConverter
         public string ArchiveType => Exist ? (ArchiveInfo.IsAdcArchive ? "Аварийный" : "Линейный") : "?";
         public string Status
         {
-            get { return _progress; }
+            get { return _status; }
             // Every status change clears the clickable result, so the converters must set Status
             // before OutFile, _convertedPath and ProgressCanClick.
             set
             {
-                _progress = value;
+                _status = value;
                 OnPropertyChanged(nameof(Status));
 
                 ProgressCanClick = false;

@@ -200,7 +200,7 @@ namespace TortaVanConverter
         {
             var state = State.Current;
             // A saved type not in the list falls back to COMTRADE.
-            ConvertType = GetType(state.ConvertType);
+            ConvertType = GetConvertType(state.ConvertType);
             DestinationDir = state.DestinationDir;
             FtpDir = state.FtpDir;
             LineArchiveTypeId = state.LineArchiveTypeId;
@@ -585,7 +585,7 @@ namespace TortaVanConverter
             }
         }
 
-        string GetType(string convertType)
+        string GetConvertType(string convertType)
         {
             if (convertType == ComtradeConst ||
                 convertType == CSVSemicolon ||

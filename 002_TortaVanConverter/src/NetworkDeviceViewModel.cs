@@ -42,7 +42,7 @@ namespace TortaVanConverter
         /// <summary>
         /// Тип устройства
         /// </summary>
-        public string DeviceType => GetType(_value.Id);
+        public string DeviceType => GetDeviceTypeName(_value.Id);
 
         /// <summary>
         /// Конструктор
@@ -66,10 +66,9 @@ namespace TortaVanConverter
         /// <summary>
         /// Old and new ids of the same model map to one display name; any other id shows "?".
         /// </summary>
-        private string GetType(uint id)
+        private string GetDeviceTypeName(uint id)
         {
-            NetworkDeviceType temp = (NetworkDeviceType)id;
-            switch (temp) {
+            switch ((NetworkDeviceType)id) {
                 case NetworkDeviceType.Enip3AOld:
                 case NetworkDeviceType.Enip3A:
                     return "ЭНИП-2 PMU (A)";
