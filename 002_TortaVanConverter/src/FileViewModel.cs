@@ -416,7 +416,7 @@ namespace TortaVanConverter
                         // A stop during the wait returns early, leaving _downloaded unchanged.
                         if(App.Wait(30000, false))
                         {
-                            Status = "Операция была остановлена";
+                            Status = App.OperationStopped;
 
                             return;
                         }
@@ -434,7 +434,7 @@ namespace TortaVanConverter
 
                         if(App.Wait(30000, false))
                         {
-                            Status = "Операция была остановлена";
+                            Status = App.OperationStopped;
 
                             return;
                         }
@@ -522,7 +522,7 @@ namespace TortaVanConverter
 
             var convertedFileName = Path.Combine(ConverterStatic.GetDestinationDir(PathManager.DestinationDirectory, _hostDirName), ConverterStatic.GetOutFileName(_namePrefix, ArchiveInfo.FileName, extension));
 
-            if(exist && ((extension == ".csv" && convertedFileName + csvSeparator == _convertedPath + CSVSeparator) || (extension == ".cfg" && convertedFileName == _convertedPath)))
+            if(exist && ((extension == ConverterStatic.CSV && convertedFileName + csvSeparator == _convertedPath + CSVSeparator) || (extension == ConverterStatic.CFG && convertedFileName == _convertedPath)))
             {
                 if(File.Exists(convertedFileName) && ConverterStatic.WritePhasorValues == _writePhasorValues) return false;
             }

@@ -301,8 +301,6 @@ namespace TortaVanConverter
         /// </summary>
         void TryConvertWithFtp()
         {
-            var ext = GetExtension(ConvertType);
-            var sep = GetSeparator(ConvertType);
             var fvmList = Files.Where(x => x.FtpFile != null && !x.IsDownloaded).ToList();
             try
             {
@@ -363,7 +361,7 @@ namespace TortaVanConverter
                                                  // on every host are only marked as stopped.
                                                  if (stopped)
                                                  {
-                                                     fvm.Status = "Операция была остановлена";
+                                                     fvm.Status = App.OperationStopped;
                                                      continue;
                                                  }
                                                  fvm.TryDownload();
@@ -528,7 +526,7 @@ namespace TortaVanConverter
                 // stopped and tasks already running finish.
                 if (App.Wait(0, false))
                 {
-                    file.Status = "Операция была остановлена";
+                    file.Status = App.OperationStopped;
                     continue;
                 }
                 tasks.Add(StartTryConvertFile(file, sep));
@@ -542,7 +540,7 @@ namespace TortaVanConverter
             switch (ConvertType)
             {
                 case ComtradeConst:
-                    return Task.Run(new Action(file.TryConvertToComtrade));
+                    return Task.Run(file.TryConvertToComtrade);
 
                 case CSVSemicolon:
                 case CSVComma:
@@ -550,7 +548,7 @@ namespace TortaVanConverter
                     // The separator is set on the file before its task starts, so the task reads
                     // the chosen value.
                     file.CSVSeparator = separator;
-                    return Task.Run(new Action(file.TryConvertToCsv));
+                    return Task.Run(file.TryConvertToCsv);
 
                 default:
                     throw new InvalidOperationException("Не задан тип выходного файла");
@@ -561,9 +559,9 @@ namespace TortaVanConverter
         {
             if (convertType == ComtradeConst)
             {
-                return ".cfg";
+                return ConverterStatic.CFG;
             }
-            return ".csv";
+            return ConverterStatic.CSV;
         }
 
         string GetSeparator(string convertType)
